@@ -62,6 +62,24 @@ namespace ObjectTools
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+        // Loads string id from the library's string table; the default text where the library, its entry
+        // point or the string is missing (under Mono the DllImports throw).
+        private static string LoadLocalizedString(string library, uint id, string defaultText)
+        {
+            try
+            {
+                IntPtr module = GetModuleHandle(library);
+                StringBuilder buffer = new StringBuilder(256);
+                if (module != IntPtr.Zero && LoadString(module, id, buffer, buffer.Capacity) > 0)
+                {
+                    return buffer.ToString();
+                }
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+            }
+            return defaultText;
+        }
 
         public InnerShadowEffectPlugin()
            : base(StaticName, StaticIcon, SubmenuName, new EffectOptions { Flags = EffectFlags.Configurable })
@@ -370,7 +388,7 @@ namespace ObjectTools
             // This is the name of the embedded compressed help file
             props[ControlInfoPropertyNames.WindowHelpContent].Value = "ObjectTools.ObjectHelp.rtz";
 
-            props[ControlInfoPropertyNames.WindowHelpContentType].Value = WindowHelpContentType.Rtf;
+            props[ControlInfoPropertyNames.WindowHelpContentType].Value = WindowHelpContentType.CustomViaCallback;
 
             base.OnCustomizeConfigUIWindowProperties(props);
         }

@@ -219,6 +219,24 @@ namespace ObjectTools
         private static extern IntPtr GetModuleHandle(string lpModuleName);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+        // Loads string id from the library's string table; the default text where the library, its entry
+        // point or the string is missing (under Mono the DllImports throw).
+        private static string LoadLocalizedString(string library, uint id, string defaultText)
+        {
+            try
+            {
+                IntPtr module = GetModuleHandle(library);
+                StringBuilder buffer = new StringBuilder(256);
+                if (module != IntPtr.Zero && LoadString(module, id, buffer, buffer.Capacity) > 0)
+                {
+                    return buffer.ToString();
+                }
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+            }
+            return defaultText;
+        }
         private RichTextBox rtb_HelpBox = null;
         private Button btn_HelpBoxOKButton = null;
         private void rtb_LinkClicked(object sender, LinkClickedEventArgs e)

@@ -98,6 +98,24 @@ namespace ObjectTools
 
         [DllImport("user32.dll", EntryPoint = "LoadString", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, System.Text.StringBuilder lpBuffer, int nBufferMax);
+        // Loads string id from the library's string table; the default text where the library, its entry
+        // point or the string is missing (under Mono the DllImports throw).
+        private static string LoadLocalizedString(string library, uint id, string defaultText)
+        {
+            try
+            {
+                IntPtr module = GetModuleHandle(library);
+                System.Text.StringBuilder buffer = new System.Text.StringBuilder(256);
+                if (module != IntPtr.Zero && LoadString(module, id, buffer, buffer.Capacity) > 0)
+                {
+                    return buffer.ToString();
+                }
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+            }
+            return defaultText;
+        }
 
         public ObjectShadowEffectPlugin() :
             base(StaticName, StaticIcon, SubmenuName, new EffectOptions { Flags = EffectFlags.Configurable })

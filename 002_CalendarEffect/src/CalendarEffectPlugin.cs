@@ -48,6 +48,11 @@ namespace CalendarEffect
 
         public static string SubmenuName => PaintDotNet.Effects.SubmenuNames.Render;
 
+        public CalendarEffectPlugin()
+            : base(StaticName, StaticIcon, SubmenuName, new PaintDotNet.Effects.EffectOptions { Flags = PaintDotNet.Effects.EffectFlags.Configurable })
+        {
+        }
+
         public enum MonthOptions
         {
             MonthOption1,
@@ -242,7 +247,8 @@ namespace CalendarEffect
             new DateOnly(DateTime.Now.Year + 1, 1, 1).ToString("yyyy-MM-dd"), ", 🥂New Year's Day\r\n",
             new DateOnly(DateTime.Now.Year - 1, 12, 31).ToString("yyyy-MM-dd"), ", 🥂New Year's Eve\r\n").Trim(), 32767),
         new StaticListChoiceProperty(PropertyNames.SpecialFont, fonts, defaultFontIndex, false),
-        new Int32Property(PropertyNames.SpecialFontSize, 12, 8, 72)
+        new Int32Property(PropertyNames.SpecialFontSize, 12, 8, 72),
+        new TabContainerStateProperty(PropertyNames.TabContainer)
         };
             return new PropertyCollection(props);
         }
@@ -376,8 +382,8 @@ namespace CalendarEffect
         protected override void OnCustomizeConfigUIWindowProperties(PropertyCollection props)
         {
             props[ControlInfoPropertyNames.WindowTitle].Value = "ElvoZa's Calendar Creator v6.0";
-            props[ControlInfoPropertyNames.HelpContentType].Value = WindowHelpContentType.PlainText;
-            props[ControlInfoPropertyNames.HelpText].Value = "Calendar Creator\nv6.0\n\nCopyright ©2022 by ElvoZa\nAll rights reserved.";
+            props[ControlInfoPropertyNames.WindowHelpContentType].Value = WindowHelpContentType.PlainText;
+            props[ControlInfoPropertyNames.WindowHelpContent].Value = "Calendar Creator\nv6.0\n\nCopyright ©2022 by ElvoZa\nAll rights reserved.";
             base.OnCustomizeConfigUIWindowProperties(props);
         }
 

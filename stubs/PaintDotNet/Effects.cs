@@ -28,7 +28,7 @@ namespace PaintDotNet.Effects
     }
 
     /// <summary>What every effect has: its menu entry, the host's services, its properties, its dialog
-    /// and the dialog's window properties.</summary>
+    /// and the dialog's window properties. The options' flags change nothing in the example host.</summary>
     public abstract class Effect : IDisposable
     {
         protected Effect(string name, Image? image, string? subMenuName, EffectOptions options)
@@ -36,13 +36,11 @@ namespace PaintDotNet.Effects
             Name = name;
             Image = image;
             SubMenuName = subMenuName;
-            Options = options;
         }
 
         public string Name { get; }
         public Image? Image { get; }
         public string? SubMenuName { get; }
-        public EffectOptions Options { get; }
 
         public IServiceProvider Services { get; } = new EffectServices();
 

@@ -98,6 +98,7 @@ namespace ObjectTools
 
         [DllImport("user32.dll", EntryPoint = "LoadString", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, System.Text.StringBuilder lpBuffer, int nBufferMax);
+
         // Loads string id from the library's string table; the default text where the library, its entry
         // point or the string is missing (under Mono the DllImports throw).
         private static string LoadLocalizedString(string library, uint id, string defaultText)

@@ -31,6 +31,22 @@ namespace PaintDotNet.Effects
             weight += sum.weight * w;
         }
 
+        /// <summary>Sets each destination pixel inside the given rectangles to what pixelAt gives for it.</summary>
+        public static void RenderEachPixel(Surface dst, Rectangle[] rois, int startIndex, int length, Func<int, int, ColorBgra> pixelAt)
+        {
+            for (int i = startIndex; i < startIndex + length; i++)
+            {
+                Rectangle rect = Rectangle.Intersect(rois[i], dst.Bounds);
+                for (int y = rect.Top; y < rect.Bottom; y++)
+                {
+                    for (int x = rect.Left; x < rect.Right; x++)
+                    {
+                        dst[x, y] = pixelAt(x, y);
+                    }
+                }
+            }
+        }
+
         public ColorBgra ToColorBgra()
         {
             if (a <= 0)
@@ -162,28 +178,21 @@ namespace PaintDotNet.Effects
             double dy = -Math.Sin(angle * Math.PI / 180);
             double start = centered ? -distance / 2.0 : 0;
 
-            for (int i = startIndex; i < startIndex + length; i++)
+            // A pixel here gathers the source pixels that trail onto it from behind.
+            PixelSum.RenderEachPixel(dst, rois, startIndex, length, (x, y) =>
             {
-                Rectangle rect = Rectangle.Intersect(rois[i], dst.Bounds);
-                for (int y = rect.Top; y < rect.Bottom; y++)
+                PixelSum sum = default;
+                for (int t = 0; t <= distance; t++)
                 {
-                    for (int x = rect.Left; x < rect.Right; x++)
+                    int sx = (int)Math.Round(x - (start + t) * dx);
+                    int sy = (int)Math.Round(y - (start + t) * dy);
+                    if (sx >= 0 && sx < src.Width && sy >= 0 && sy < src.Height)
                     {
-                        // A pixel here gathers the source pixels that trail onto it from behind.
-                        PixelSum sum = default;
-                        for (int t = 0; t <= distance; t++)
-                        {
-                            int sx = (int)Math.Round(x - (start + t) * dx);
-                            int sy = (int)Math.Round(y - (start + t) * dy);
-                            if (sx >= 0 && sx < src.Width && sy >= 0 && sy < src.Height)
-                            {
-                                sum.Add(src[sx, sy], 1);
-                            }
-                        }
-                        dst[x, y] = sum.ToColorBgra();
+                        sum.Add(src[sx, sy], 1);
                     }
                 }
-            }
+                return sum.ToColorBgra();
+            });
         }
     }
 
@@ -236,47 +245,42 @@ namespace PaintDotNet.Effects
         {
             Surface src = SrcArgs.Surface;
             Surface dst = DstArgs.Surface;
-            double roll = angle.Item1 * Math.PI / 180;
+            double cosRoll = Math.Cos(angle.Item1 * Math.PI / 180);
+            double sinRoll = Math.Sin(angle.Item1 * Math.PI / 180);
             double tiltX = Math.Cos(angle.Item2 * Math.PI / 180);
             double tiltY = -Math.Sin(angle.Item2 * Math.PI / 180);
-            double tiltScale = Math.Cos(angle.Item3 * Math.PI / 180);
+            // The tilt shortened the layer along its direction by cos(tilt); undoing it stretches by this much more.
+            double stretch = 1 / Math.Max(Math.Cos(angle.Item3 * Math.PI / 180), 1e-9) - 1;
             double centerX = src.Width / 2.0;
             double centerY = src.Height / 2.0;
             int samples = antiAliasing ? 2 : 1;
 
-            for (int i = startIndex; i < startIndex + length; i++)
+            PixelSum.RenderEachPixel(dst, rois, startIndex, length, (x, y) =>
             {
-                Rectangle rect = Rectangle.Intersect(rois[i], dst.Bounds);
-                for (int y = rect.Top; y < rect.Bottom; y++)
+                PixelSum sum = default;
+                for (int j = 0; j < samples * samples; j++)
                 {
-                    for (int x = rect.Left; x < rect.Right; x++)
+                    // Undo the pan and zoom, then the tilt (which shortened the layer along its
+                    // direction), then the turn.
+                    double u = (x + (j % samples + 0.5) / samples - centerX - offset.First * centerX) / zoom;
+                    double v = (y + (j / samples + 0.5) / samples - centerY - offset.Second * centerY) / zoom;
+                    double along = (u * tiltX + v * tiltY) * stretch;
+                    u += along * tiltX;
+                    v += along * tiltY;
+                    int sx = (int)Math.Floor(centerX + u * cosRoll - v * sinRoll);
+                    int sy = (int)Math.Floor(centerY + u * sinRoll + v * cosRoll);
+                    bool inside = sx >= 0 && sx < src.Width && sy >= 0 && sy < src.Height;
+                    if (inside || fillEdges)
                     {
-                        PixelSum sum = default;
-                        for (int j = 0; j < samples * samples; j++)
-                        {
-                            // Undo the pan and zoom, then the tilt (which shortened the layer along its
-                            // direction), then the turn.
-                            double u = (x + (j % samples + 0.5) / samples - centerX - offset.First * centerX) / zoom;
-                            double v = (y + (j / samples + 0.5) / samples - centerY - offset.Second * centerY) / zoom;
-                            double along = (u * tiltX + v * tiltY) * (1 / Math.Max(tiltScale, 1e-9) - 1);
-                            u += along * tiltX;
-                            v += along * tiltY;
-                            int sx = (int)Math.Floor(centerX + u * Math.Cos(roll) - v * Math.Sin(roll));
-                            int sy = (int)Math.Floor(centerY + u * Math.Sin(roll) + v * Math.Cos(roll));
-                            bool inside = sx >= 0 && sx < src.Width && sy >= 0 && sy < src.Height;
-                            if (inside || fillEdges)
-                            {
-                                sum.Add(src[Math.Min(Math.Max(sx, 0), src.Width - 1), Math.Min(Math.Max(sy, 0), src.Height - 1)], 1);
-                            }
-                            else
-                            {
-                                sum.Add(ColorBgra.TransparentBlack, 1);
-                            }
-                        }
-                        dst[x, y] = sum.ToColorBgra();
+                        sum.Add(src[Math.Min(Math.Max(sx, 0), src.Width - 1), Math.Min(Math.Max(sy, 0), src.Height - 1)], 1);
+                    }
+                    else
+                    {
+                        sum.Add(ColorBgra.TransparentBlack, 1);
                     }
                 }
-            }
+                return sum.ToColorBgra();
+            });
         }
     }
 }

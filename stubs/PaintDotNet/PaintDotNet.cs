@@ -131,8 +131,9 @@ namespace PaintDotNet
             // times what rhs leaves uncovered, both in units of 1/(255*255).
             public override ColorBgra Apply(ColorBgra lhs, ColorBgra rhs)
             {
-                int rhsWeight = rhs.A * opacity / 255 * 255;
-                int lhsWeight = lhs.A * (255 - rhs.A * opacity / 255);
+                int rhsAlpha = rhs.A * opacity / 255;
+                int rhsWeight = rhsAlpha * 255;
+                int lhsWeight = lhs.A * (255 - rhsAlpha);
                 int total = rhsWeight + lhsWeight;
                 if (total == 0)
                 {

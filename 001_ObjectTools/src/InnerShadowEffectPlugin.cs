@@ -63,6 +63,9 @@ namespace ObjectTools
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         // Loads string id from the library's string table; the default text where the library, its entry
         // point or the string is missing (under Mono the DllImports throw).
         private static string LoadLocalizedString(string library, uint id, string defaultText)
@@ -333,10 +336,13 @@ namespace ObjectTools
                 form.MinimizeBox = false;
                 form.StartPosition = FormStartPosition.CenterParent;
 
-                if (StaticIcon != null)
+                // One bitmap for the icon, disposed with the window; its icon handle is destroyed
+                // after the window closes.
+                using Bitmap icon = (Bitmap)StaticIcon;
+                if (icon != null)
                 {
                     form.Icon = System.Drawing.Icon.FromHandle(
-                        ((Bitmap)StaticIcon).GetHicon());
+                        icon.GetHicon());
                 }
                 else
                 {
@@ -378,6 +384,13 @@ namespace ObjectTools
                 form.Controls.Add(rtb_HelpBox);
                 form.ResumeLayout();
                 form.ShowDialog();
+                try
+                {
+                    if (icon != null) DestroyIcon(form.Icon.Handle);
+                }
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+                {
+                }
             }
         }
 

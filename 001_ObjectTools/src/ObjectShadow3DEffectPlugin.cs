@@ -219,6 +219,8 @@ namespace ObjectTools
         private static extern IntPtr GetModuleHandle(string lpModuleName);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
         // Loads string id from the library's string table; the default text where the library, its entry
         // point or the string is missing (under Mono the DllImports throw).
         private static string LoadLocalizedString(string library, uint id, string defaultText)
@@ -309,11 +311,12 @@ namespace ObjectTools
                 runHelp.ShowInTaskbar = false;
                 runHelp.MinimizeBox = false;
                 runHelp.StartPosition = FormStartPosition.CenterParent;
-                if (ObjectShadow3DEffectPlugin.StaticIcon != null)
+                // StaticIcon builds a new Bitmap on each access, so it is read once and disposed with
+                // the window; the icon handle made from it is destroyed after the window closes.
+                using Bitmap icon = (Bitmap)ObjectShadow3DEffectPlugin.StaticIcon;
+                if (icon != null)
                 {
-                    // A new icon handle is created from the static bitmap, and StaticIcon builds a
-                    // new Bitmap on each access.
-                    runHelp.Icon = Icon.FromHandle(((Bitmap)ObjectShadow3DEffectPlugin.StaticIcon).GetHicon());
+                    runHelp.Icon = Icon.FromHandle(icon.GetHicon());
                 }
                 else
                 {
@@ -356,6 +359,13 @@ namespace ObjectTools
                 runHelp.Controls.Add(rtb_HelpBox);
                 runHelp.ResumeLayout();
                 runHelp.ShowDialog();
+                try
+                {
+                    if (icon != null) DestroyIcon(runHelp.Icon.Handle);
+                }
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+                {
+                }
             }
         }
         protected override void OnCustomizeConfigUIWindowProperties(PropertyCollection props)
@@ -410,9 +420,9 @@ namespace ObjectTools
         private unsafe void CreateShadowSurface(Surface dst, Surface src, Rectangle rect)
         {
             // Any pixel with nonzero alpha becomes a full shadow pixel, so soft or anti-aliased
-            // edges turn hard here and are only softened later by the blur. Shadow alpha is
-            // intensity scaled to a byte, for example 0.75 * 255 = 191.25, truncated to 191.
-            ColorBgra shadowColor = ColorBgra.Black.NewAlpha((byte)(Amount3 * 255d));
+            // edges turn hard here and are only softened later by the blur. The silhouette is
+            // opaque; Render applies the intensity, so an intensity change needs no rebuild.
+            ColorBgra shadowColor = ColorBgra.Black;
             ColorBgra clearColor = ColorBgra.TransparentBlack;
 
             for (int y = rect.Top; y < rect.Bottom; y++)

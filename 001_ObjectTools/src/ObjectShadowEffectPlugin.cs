@@ -99,6 +99,9 @@ namespace ObjectTools
         [DllImport("user32.dll", EntryPoint = "LoadString", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, System.Text.StringBuilder lpBuffer, int nBufferMax);
 
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         // Loads string id from the library's string table; the default text where the library, its entry
         // point or the string is missing (under Mono the DllImports throw).
         private static string LoadLocalizedString(string library, uint id, string defaultText)
@@ -324,8 +327,11 @@ namespace ObjectTools
                 helpBoxForm.ShowInTaskbar = false;
                 helpBoxForm.MinimizeBox = false;
                 helpBoxForm.StartPosition = FormStartPosition.CenterParent;
-                if (StaticIcon is not null)
-                    helpBoxForm.Icon = System.Drawing.Icon.FromHandle(((System.Drawing.Bitmap)StaticIcon).GetHicon());
+                // One bitmap for the icon, disposed with the window; its icon handle is destroyed
+                // after the window closes.
+                using System.Drawing.Bitmap icon = (System.Drawing.Bitmap)StaticIcon;
+                if (icon is not null)
+                    helpBoxForm.Icon = System.Drawing.Icon.FromHandle(icon.GetHicon());
                 else
                     helpBoxForm.ShowIcon = false;
 
@@ -364,6 +370,13 @@ namespace ObjectTools
                 helpBoxForm.Controls.Add(rtb_HelpBox);
                 helpBoxForm.ResumeLayout();
                 helpBoxForm.ShowDialog();
+                try
+                {
+                    if (icon is not null) DestroyIcon(helpBoxForm.Icon.Handle);
+                }
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+                {
+                }
             } // using
 
         }
@@ -418,9 +431,9 @@ namespace ObjectTools
         private unsafe void CreateShadowSurface(Surface dst, Surface src, Rectangle rect)
         {
             // Any pixel that is not fully transparent becomes a full shadow pixel, so faint
-            // antialiased edges cast as strongly as solid ones. For example, intensity 0.75 gives
-            // alpha 191.
-            ColorBgra c1 = ColorBgra.Black.NewAlpha((byte)(255 * Amount3));
+            // antialiased edges cast as strongly as solid ones. The silhouette is opaque; Render
+            // applies the intensity, so an intensity change needs no rebuild.
+            ColorBgra c1 = ColorBgra.Black;
             ColorBgra c2 = ColorBgra.TransparentBlack;
             for (int y = rect.Top; y < rect.Bottom; y++)
             {
@@ -477,6 +490,8 @@ namespace ObjectTools
                     // Copy silhouette to aux surface with offsets for shadow
                     aux.CopySurface(wrk, new Point(dirx, diry));
                 }
+                // A silhouette cut short by a cancel is not kept; the flag stays set.
+                if (IsCancelRequested) return;
                 
                 if (Amount10)
                 {

@@ -44,7 +44,8 @@ namespace PluginTests
         [Fact]
         public void ObjectShadow_casts_a_soft_shadow_offset_along_the_direction_behind_the_object()
         {
-            Surface dst = Render(new ObjectShadowEffectPlugin(), ObjectLayer(),
+            ObjectShadowEffectPlugin effect = new ObjectShadowEffectPlugin();
+            Surface dst = Render(effect, ObjectLayer(),
                 (ObjectShadowEffectPlugin.PropertyNames.ShadowOffset, 10));
 
             Assert.Equal(Blue, dst[40, 40]);
@@ -53,6 +54,12 @@ namespace PluginTests
             Assert.InRange(dst[59, 55].A, 1, dst[55, 55].A - 1);
             Assert.Equal(0, dst[25, 25].A);
             Assert.Equal(0, dst[45, 25].A);
+
+            // Intensity is applied once, also when it alone changes after a render.
+            dst = Render(effect, ObjectLayer(),
+                (ObjectShadowEffectPlugin.PropertyNames.ShadowOffset, 10),
+                (ObjectShadowEffectPlugin.PropertyNames.Intensity, 0.5));
+            Assert.Equal(127, dst[55, 55].A);
         }
 
         [Fact]
@@ -117,6 +124,14 @@ namespace PluginTests
             Assert.InRange(panned.X - flat.X, 23, 27);
             Assert.InRange(far.Count, 1, flat.Count / 2);
             Assert.True(turned.Count > flat.Count * 2, $"untilted {turned.Count}, tilted {flat.Count}");
+
+            // Intensity is applied once, also when it alone changes after a render.
+            ObjectShadow3DEffectPlugin effect = new ObjectShadow3DEffectPlugin();
+            Render(effect, ObjectLayer(), (ObjectShadow3DEffectPlugin.PropertyNames.KeepOnlyShadow, true));
+            Surface dst = Render(effect, ObjectLayer(),
+                (ObjectShadow3DEffectPlugin.PropertyNames.KeepOnlyShadow, true),
+                (ObjectShadow3DEffectPlugin.PropertyNames.Intensity, 0.5));
+            Assert.Equal(127, dst[45, 45].A);
         }
 
         [Theory]

@@ -473,26 +473,26 @@ namespace CalendarEffect
             }
 
             // Text colors
-            ISolidColorBrush bbBlack = deviceContext.CreateSolidColorBrush(Colors.Black);
-            IStrokeStyle strokeStyle = deviceContext.Factory.CreateStrokeStyle(StrokeStyleProperties.Default with
+            using ISolidColorBrush bbBlack = deviceContext.CreateSolidColorBrush(Colors.Black);
+            using IStrokeStyle strokeStyle = deviceContext.Factory.CreateStrokeStyle(StrokeStyleProperties.Default with
             {
                 StartCap = CapStyle.Flat,
                 EndCap = CapStyle.Flat
             });
 
-            ISolidColorBrush bbRed = deviceContext.CreateSolidColorBrush(Colors.Red);
-            _ = deviceContext.Factory.CreateStrokeStyle(StrokeStyleProperties.Default with
+            using ISolidColorBrush bbRed = deviceContext.CreateSolidColorBrush(Colors.Red);
+            deviceContext.Factory.CreateStrokeStyle(StrokeStyleProperties.Default with
             {
                 StartCap = CapStyle.Flat,
                 EndCap = CapStyle.Flat
-            });
+            }).Dispose();
 
             // Alpha 64 of 255 gives the faded color used for days outside the selected month.
             ColorBgra32 colBlack = Colors.Black with { A = 64 };
             ColorBgra32 colRed = Colors.Red with { A = 64 };
 
-            ISolidColorBrush bbBlackFaded = deviceContext.CreateSolidColorBrush(colBlack);
-            ISolidColorBrush bbRedFaded = deviceContext.CreateSolidColorBrush(colRed);
+            using ISolidColorBrush bbBlackFaded = deviceContext.CreateSolidColorBrush(colBlack);
+            using ISolidColorBrush bbRedFaded = deviceContext.CreateSolidColorBrush(colRed);
 
             // Convert font size to pixels
             float pixels = (float)UIScaleFactor.Current.ConvertFontPointsToPixels(FontSize);
@@ -510,7 +510,7 @@ namespace CalendarEffect
 
             // A regular weight is promoted to bold for the title and header. Any other weight the
             // font defines is kept as it is.
-            ITextFormat textFormat = factory!.CreateTextFormat(
+            using ITextFormat textFormat = factory!.CreateTextFormat(
                 fontProperty.FontFamilyName, null,
                 (int)fontProperty.Weight == (int)FontWeight.Regular ? FontWeight.Bold : fontProperty.Weight,
                 fontProperty.Style, fontProperty.Stretch, pixels, null);
@@ -557,7 +557,7 @@ namespace CalendarEffect
                 labelFormat = "ddd";
             }
 
-            ITextFormat scTextFormat = factory!.CreateTextFormat(
+            using ITextFormat scTextFormat = factory!.CreateTextFormat(
                 fontProperty.FontFamilyName, null,
                 (int)fontProperty.Weight == (int)FontWeight.Regular ? FontWeight.Bold : fontProperty.Weight,
                 fontProperty.Style, fontProperty.Stretch, pixels, null);
@@ -770,7 +770,7 @@ namespace CalendarEffect
                     // size, which is converted from points.
                     float spPixels = (float)SpecialFontSize;
 
-                    ITextFormat specialTextFormat = factory.CreateTextFormat(
+                    using ITextFormat specialTextFormat = factory.CreateTextFormat(
                         specialFontProperty.FontFamilyName, null,
                         specialFontProperty.Weight,
                         specialFontProperty.Style, specialFontProperty.Stretch, spPixels, null);

@@ -48,12 +48,12 @@ namespace PaintDotNet.Direct2D1
         public static StrokeStyleProperties Default => default;
     }
 
-    public interface IStrokeStyle
+    public interface IStrokeStyle : IDisposable
     {
         StrokeStyleProperties Properties { get; }
     }
 
-    public interface ISolidColorBrush
+    public interface ISolidColorBrush : IDisposable
     {
         ColorBgra32 Color { get; }
     }
@@ -145,6 +145,10 @@ namespace PaintDotNet.Direct2D1
             }
 
             public StrokeStyleProperties Properties { get; }
+
+            public void Dispose()
+            {
+            }
         }
 
         private sealed class SolidColorBrush : ISolidColorBrush
@@ -155,6 +159,10 @@ namespace PaintDotNet.Direct2D1
             }
 
             public ColorBgra32 Color { get; }
+
+            public void Dispose()
+            {
+            }
         }
     }
 }
@@ -197,7 +205,7 @@ namespace PaintDotNet.DirectWrite
         FontProperties? TryGetFontProperties(string gdiFontFamilyName);
     }
 
-    public interface ITextFormat
+    public interface ITextFormat : IDisposable
     {
     }
 
@@ -237,6 +245,8 @@ namespace PaintDotNet.DirectWrite
         }
 
         public Font Font { get; }
+
+        public void Dispose() => Font.Dispose();
     }
 
     internal sealed class GdiDirectWriteFactory : IDirectWriteFactory

@@ -487,7 +487,9 @@ namespace ObjectTools
                     // Compute shadow offsets by current direction and amount
                     int dirx = (int)(Math.Round(Math.Sin((Math.PI * (Amount1 + 90)) / 180)) * Amount2);
                     int diry = (int)(Math.Round(Math.Cos((Math.PI * (Amount1 + 90)) / 180)) * Amount2);
-                    // Copy silhouette to aux surface with offsets for shadow
+                    // Copy silhouette to aux surface with offsets for shadow; the strip that the copy
+                    // leaves uncovered is cleared first, so no earlier shadow stays in it
+                    aux.Fill(ColorBgra.TransparentBlack);
                     aux.CopySurface(wrk, new Point(dirx, diry));
                 }
                 // A silhouette cut short by a cancel is not kept; the flag stays set.

@@ -97,6 +97,15 @@ namespace PluginTests
             Assert.Equal((255, 0, 0), (dst[55, 55].R, dst[55, 55].G, dst[55, 55].B));
             Assert.InRange(dst[55, 55].A, 100, 200);
             Assert.Equal(0, dst[35, 35].A);
+
+            // A new direction leaves none of the old shadow in the strip at the border that its copy does not reach.
+            Surface corner = new Surface(50, 50);
+            corner.CopySurface(ObjectLayer(), new System.Drawing.Point(0, 0));
+            ObjectShadowEffectPlugin effect = new ObjectShadowEffectPlugin();
+            Render(effect, corner, (ObjectShadowEffectPlugin.PropertyNames.ShadowOffset, 10), (ObjectShadowEffectPlugin.PropertyNames.KeepOnlyShadow, true));
+            dst = Render(effect, corner, (ObjectShadowEffectPlugin.PropertyNames.ShadowOffset, 10), (ObjectShadowEffectPlugin.PropertyNames.KeepOnlyShadow, true),
+                (ObjectShadowEffectPlugin.PropertyNames.LightDirection, 135.0));
+            Assert.Equal(0, dst[45, 45].A);
         }
 
         [Fact]

@@ -188,79 +188,79 @@ namespace ObjectTools
 
         protected override void OnSetRenderInfo(PropertyBasedEffectConfigToken newToken, RenderArgs dstArgs, RenderArgs srcArgs)
         {
-            Amount1 = newToken.GetProperty<DoubleProperty>(PropertyNames.Amount1).Value;
-            Amount2 = newToken.GetProperty<Int32Property>(PropertyNames.Amount2).Value;
-            Amount3 = newToken.GetProperty<Int32Property>(PropertyNames.Amount3).Value;
-            Amount4 = newToken.GetProperty<DoubleProperty>(PropertyNames.Amount4).Value;
+            lightAngle = newToken.GetProperty<DoubleProperty>(PropertyNames.Amount1).Value;
+            shadowLength = newToken.GetProperty<Int32Property>(PropertyNames.Amount2).Value;
+            blurRadius = newToken.GetProperty<Int32Property>(PropertyNames.Amount3).Value;
+            shadowStrength = newToken.GetProperty<DoubleProperty>(PropertyNames.Amount4).Value;
             // The colour property holds only RGB, so FromOpaqueInt32 yields full alpha; the
             // shadow's alpha is set per pixel in Render.
-            Amount5 = ColorBgra.FromOpaqueInt32(newToken.GetProperty<Int32Property>(PropertyNames.Amount5).Value);
-            Amount6 = newToken.GetProperty<BooleanProperty>(PropertyNames.Amount6).Value;
+            shadowColor = ColorBgra.FromOpaqueInt32(newToken.GetProperty<Int32Property>(PropertyNames.Amount5).Value);
+            keepOriginal = newToken.GetProperty<BooleanProperty>(PropertyNames.Amount6).Value;
 
             // The cutout mask is built once per effect instance and reused: black where the source
             // is fully transparent, transparent black wherever the source has any alpha. Later
             // parameter changes never rebuild it, since only angle and length feed the cached blur
             // below.
-            if (scratch1 == null)
+            if (cutoutMask == null)
             {
-                scratch1 = new Surface(dstArgs.Size);
-                scratch1.Fill(ColorBgra.Black);
+                cutoutMask = new Surface(dstArgs.Size);
+                cutoutMask.Fill(ColorBgra.Black);
                 for (int y = 0; y < srcArgs.Height; y++)
                 {
                     for (int x = 0; x < srcArgs.Width; x++)
                     {
                         if (srcArgs.Surface[x, y].A != 0)
                         {
-                            scratch1[x, y] = ColorBgra.TransparentBlack;
+                            cutoutMask[x, y] = ColorBgra.TransparentBlack;
                         }
                     }
                 }
             }
 
-            if (scratch2 == null)
+            if (shadowMask == null)
             {
-                scratch2 = new Surface(dstArgs.Size);
+                shadowMask = new Surface(dstArgs.Size);
                 PreviousDistance = 0;
                 PreviousAngle = -999;
             }
 
             // Motion blur is recomputed only when angle or length changed, so dragging blur,
-            // strength or colour reuses scratch2. The initial PreviousAngle of -999 lies outside
+            // strength or colour reuses shadowMask. The initial PreviousAngle of -999 lies outside
             // the [-180,180] range, which forces the first pass to run.
-            if (PreviousAngle != Amount1 || PreviousDistance != Amount2)
+            if (PreviousAngle != lightAngle || PreviousDistance != shadowLength)
             {
                 MotionBlurEffect effect = new MotionBlurEffect();
                 PropertyBasedEffectConfigToken token = new PropertyBasedEffectConfigToken(effect.CreatePropertyCollection());
 
-                token.SetPropertyValue(MotionBlurEffect.PropertyNames.Angle, Amount1);
+                token.SetPropertyValue(MotionBlurEffect.PropertyNames.Angle, lightAngle);
                 // Centered is false so the blur smears the mask one way from the light angle,
                 // pushing the black border inward across the object instead of equally both ways.
                 token.SetPropertyValue(MotionBlurEffect.PropertyNames.Centered, false);
-                token.SetPropertyValue(MotionBlurEffect.PropertyNames.Distance, Amount2);
+                token.SetPropertyValue(MotionBlurEffect.PropertyNames.Distance, shadowLength);
 
-                // Motion blur reads the mask in scratch1 and writes scratch2, covering the whole
+                // Motion blur reads the mask in cutoutMask and writes shadowMask, covering the whole
                 // surface in one call because later tiles sample neighbours outside their own
                 // rectangle.
-                effect.SetRenderInfo(token, new RenderArgs(scratch2), new RenderArgs(scratch1));
-                effect.Render(new Rectangle[] { scratch1.Bounds }, 0, 1);
+                effect.SetRenderInfo(token, new RenderArgs(shadowMask), new RenderArgs(cutoutMask));
+                effect.Render(new Rectangle[] { cutoutMask.Bounds }, 0, 1);
 
-                PreviousAngle = Amount1;
-                PreviousDistance = Amount2;
+                PreviousAngle = lightAngle;
+                PreviousDistance = shadowLength;
             }
 
             base.OnSetRenderInfo(newToken, dstArgs, srcArgs);
         }
 
-        private double Amount1 = -45;                     // [-180.00,180.00] Angle that casts the shadow
-        private int Amount2 = 10;                         // [1,100] Shadow Length
-        private int Amount3 = 2;                          // [0,50] Blur Radius
-        private double Amount4 = 0.8;                    // [0.00,1.00] Shadow Strength
-        private ColorBgra Amount5 = ColorBgra.FromBgr(0, 0, 0); // Shadow color
-        private bool Amount6 = true;                      // [0,0] Keep original image
+        private double lightAngle = -45;                  // [-180.00,180.00] Angle that casts the shadow
+        private int shadowLength = 10;                    // [1,100] Shadow Length
+        private int blurRadius = 2;                       // [0,50] Blur Radius
+        private double shadowStrength = 0.8;              // [0.00,1.00] Shadow Strength
+        private ColorBgra shadowColor = ColorBgra.Black;  // Shadow color
+        private bool keepOriginal = true;                 // [0,0] Keep original image
         private int PreviousDistance;
         private double PreviousAngle = -999;
-        private Surface? scratch1;
-        private Surface? scratch2;
+        private Surface? cutoutMask;
+        private Surface? shadowMask;
         private RichTextBox? rtb_HelpBox;
         private Button? btn_HelpBoxOKButton;
         private BinaryPixelOp normalOp = LayerBlendModeUtil.CreateCompositionOp(LayerBlendMode.Normal);
@@ -311,10 +311,9 @@ namespace ObjectTools
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
             var assembly = Assembly.GetExecutingAssembly();
-            var resourceName = helpContent;
             string compressedText = "";
 
-            using (Stream stream = assembly.GetManifestResourceStream(resourceName))
+            using (Stream stream = assembly.GetManifestResourceStream(helpContent))
             using (StreamReader reader = new StreamReader(stream))
             {
                 compressedText = reader.ReadToEnd();
@@ -325,9 +324,8 @@ namespace ObjectTools
                 form.SuspendLayout();
                 form.AutoScaleDimensions = new SizeF(96.0F, 96.0F);
                 form.AutoScaleMode = AutoScaleMode.Dpi;
-                string titleBarText = StaticName + " - " + LoadLocalizedString(
+                form.Text = StaticName + " - " + LoadLocalizedString(
                     "user32.dll", 808u, "Help");
-                form.Text = titleBarText;
                 form.AutoSize = false;
                 form.ClientSize = new Size(564, 392);
                 form.MinimumSize = new Size(330, 282);
@@ -425,9 +423,9 @@ namespace ObjectTools
             GaussianBlurEffect effect = new GaussianBlurEffect();
             PropertyBasedEffectConfigToken parameters = new PropertyBasedEffectConfigToken(effect.CreatePropertyCollection());
 
-            parameters.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, Amount3);
+            parameters.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, blurRadius);
 
-            effect.SetRenderInfo(parameters, new RenderArgs(dst), new RenderArgs(scratch2));
+            effect.SetRenderInfo(parameters, new RenderArgs(dst), new RenderArgs(shadowMask));
             effect.Render(new Rectangle[] { rect }, 0, 1);
 
             for (int y = rect.Top; y < rect.Bottom; y++)
@@ -445,34 +443,34 @@ namespace ObjectTools
 
                 for (int x = rect.Left; x < rect.Right; x++)
                 {
-                    ColorBgra toPuke = *srcPtr;
-                    byte alpha = toPuke.A;
+                    ColorBgra pixel = *srcPtr;
+                    byte alpha = pixel.A;
                     ColorBgra background = *dstPtr;
                     // Shadow alpha is mask alpha scaled by strength, truncated toward zero.
                     // Example: mask alpha 200 at strength 0.8 gives 160; strength 0 gives 0
                     // everywhere.
-                    byte shadowAlpha = (byte)(background.A * Amount4);
-                    background = Amount5; // Shadow color
+                    byte shadowAlpha = (byte)(background.A * shadowStrength);
+                    background = shadowColor; // Shadow color
                     background.A = shadowAlpha;
 
                     // Keeping the original composites the shadow over the source pixel and
                     // restores the source alpha, so the shadow never spills into transparent areas
                     // and the object's edge stays as it was.
-                    if (Amount6)
+                    if (keepOriginal)
                     {
-                        toPuke = normalOp.Apply(toPuke, background);
-                        toPuke.A = alpha;
+                        pixel = normalOp.Apply(pixel, background);
+                        pixel.A = alpha;
                     }
                     else
                     {
-                        toPuke = background;
+                        pixel = background;
                         // Without the original, the pixel is pure shadow colour, clipped to the
                         // object's shape by taking the smaller alpha. Example: source alpha 90 and
                         // shadow alpha 160 give 90.
-                        toPuke.A = Math.Min(alpha, background.A);
+                        pixel.A = Math.Min(alpha, background.A);
                     }
 
-                    *dstPtr = toPuke;
+                    *dstPtr = pixel;
 
                     srcPtr++;
                     dstPtr++;

@@ -53,19 +53,19 @@ namespace ObjectTools
 
 
         #region PropertyNames
-        private double Amount1 = -45.0;
-        private bool Amount4;
-        private int Amount2 = 2;
-        private double Amount3 = .75;
-        private bool Amount10;
-        private int Amount6 = 2;
+        private double lightDirection = -45.0;
+        private bool keepOnlyShadow;
+        private int shadowOffset = 2;
+        private double intensity = .75;
+        private bool modern;
+        private int focus = 2;
         private Surface wrk;
         private Surface aux;
         private bool Amount8;
-        private double Amount5 = 1.0;
-        private Tuple<double, double, double> Amount7 = Tuple.Create(-16.0, -90.0, 65.0);
-        private Pair<double, double> Amount9 = Pair.Create(0.09, 0.2);
-        private bool Amount11;
+        private double backgroundDistance = 1.0;
+        private Tuple<double, double, double> rollRotate = Tuple.Create(-16.0, -90.0, 65.0);
+        private Pair<double, double> pan = Pair.Create(0.09, 0.2);
+        private bool usePrimaryColor;
         #endregion amounts
 
         #region PropertyStuff
@@ -224,25 +224,25 @@ namespace ObjectTools
         {
             // Each value is compared before it is stored, so the cached silhouette is invalidated
             // only when a setting that shapes it actually changes.
-            if (Amount1 != token.GetProperty<DoubleProperty>(PropertyNames.LightDirection).Value)
+            if (lightDirection != token.GetProperty<DoubleProperty>(PropertyNames.LightDirection).Value)
             {
-                Amount1 = token.GetProperty<DoubleProperty>(PropertyNames.LightDirection).Value;
+                lightDirection = token.GetProperty<DoubleProperty>(PropertyNames.LightDirection).Value;
                 ReCalcWRKsurface = true;
             }
-            if (Amount10 != token.GetProperty<BooleanProperty>(PropertyNames.Modern).Value)
+            if (modern != token.GetProperty<BooleanProperty>(PropertyNames.Modern).Value)
             {
-                Amount10 = token.GetProperty<BooleanProperty>(PropertyNames.Modern).Value;
+                modern = token.GetProperty<BooleanProperty>(PropertyNames.Modern).Value;
                 ReCalcWRKsurface = true;
             }
-            if (Amount2 != token.GetProperty<Int32Property>(PropertyNames.ShadowOffset).Value)
+            if (shadowOffset != token.GetProperty<Int32Property>(PropertyNames.ShadowOffset).Value)
             {
-                Amount2 = token.GetProperty<Int32Property>(PropertyNames.ShadowOffset).Value;
+                shadowOffset = token.GetProperty<Int32Property>(PropertyNames.ShadowOffset).Value;
                 ReCalcWRKsurface = true;
             }
-            Amount6 = token.GetProperty<Int32Property>(PropertyNames.Focus).Value;
-            Amount3 = token.GetProperty<DoubleProperty>(PropertyNames.Intensity).Value;
-            Amount11 = token.GetProperty<BooleanProperty>(PropertyNames.PrimaryColor).Value;
-            Amount4 = token.GetProperty<BooleanProperty>(PropertyNames.KeepOnlyShadow).Value;
+            focus = token.GetProperty<Int32Property>(PropertyNames.Focus).Value;
+            intensity = token.GetProperty<DoubleProperty>(PropertyNames.Intensity).Value;
+            usePrimaryColor = token.GetProperty<BooleanProperty>(PropertyNames.PrimaryColor).Value;
+            keepOnlyShadow = token.GetProperty<BooleanProperty>(PropertyNames.KeepOnlyShadow).Value;
 
             // PreRender must run here, before any OnRender call, because Render reads wrk and
             // relies on the Gaussian blur being configured.
@@ -301,11 +301,10 @@ namespace ObjectTools
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
             System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string resourceName = helpContent;
             string text = "";
             // The help content value is a manifest resource name, so it must match the embedded
             // resource's full name.
-            using (System.IO.Stream stream = assembly.GetManifestResourceStream(resourceName))
+            using (System.IO.Stream stream = assembly.GetManifestResourceStream(helpContent))
             {
                 using (System.IO.StreamReader reader = new(stream))
                 {
@@ -433,8 +432,8 @@ namespace ObjectTools
             // Any pixel that is not fully transparent becomes a full shadow pixel, so faint
             // antialiased edges cast as strongly as solid ones. The silhouette is opaque; Render
             // applies the intensity, so an intensity change needs no rebuild.
-            ColorBgra c1 = ColorBgra.Black;
-            ColorBgra c2 = ColorBgra.TransparentBlack;
+            ColorBgra shadowColor = ColorBgra.Black;
+            ColorBgra clearColor = ColorBgra.TransparentBlack;
             for (int y = rect.Top; y < rect.Bottom; y++)
             {
                 // The check runs once per row. A cancelled pass leaves the rest of dst unchanged.
@@ -443,7 +442,7 @@ namespace ObjectTools
                 ColorBgra* dstptr = dst.GetPointPointerUnchecked(rect.Left, y);
                 for (int x = rect.Left; x < rect.Right; x++)
                 {
-                    *dstptr = (*srcptr).A > 0 ? c1 : c2;
+                    *dstptr = (*srcptr).A > 0 ? shadowColor : clearColor;
                     ++srcptr; ++dstptr;
                 }
             }
@@ -475,7 +474,7 @@ namespace ObjectTools
                 if (IsCancelRequested) return;
                 // In modern mode the motion blur below supplies the displacement, so no fixed
                 // shift is applied first.
-                if (Amount2 == 0 || Amount10)
+                if (shadowOffset == 0 || modern)
                 {
                     // If offset is zero or using modern, create the silhouette without an offset
                     CreateShadowSurface(aux, src, src.Bounds);
@@ -485,8 +484,8 @@ namespace ObjectTools
                     // Create silhouette of source image on "wrk"
                     CreateShadowSurface(wrk, src, src.Bounds);
                     // Compute shadow offsets by current direction and amount
-                    int dirx = (int)(Math.Round(Math.Sin((Math.PI * (Amount1 + 90)) / 180)) * Amount2);
-                    int diry = (int)(Math.Round(Math.Cos((Math.PI * (Amount1 + 90)) / 180)) * Amount2);
+                    int dirx = (int)(Math.Round(Math.Sin((Math.PI * (lightDirection + 90)) / 180)) * shadowOffset);
+                    int diry = (int)(Math.Round(Math.Cos((Math.PI * (lightDirection + 90)) / 180)) * shadowOffset);
                     // Copy silhouette to aux surface with offsets for shadow; the strip that the copy
                     // leaves uncovered is cleared first, so no earlier shadow stays in it
                     aux.Fill(ColorBgra.TransparentBlack);
@@ -495,17 +494,17 @@ namespace ObjectTools
                 // A silhouette cut short by a cancel is not kept; the flag stays set.
                 if (IsCancelRequested) return;
                 
-                if (Amount10)
+                if (modern)
                 {
                     // Smear the silhouette along the light direction with a motion blur
                     motionblurEffect.EnvironmentParameters = EnvironmentParameters.CloneWithDifferentSourceSurface(aux);
                     motionblurProps = motionblurEffect.CreatePropertyCollection();
                     PropertyBasedEffectConfigToken motionblurToken = new PropertyBasedEffectConfigToken(motionblurProps);
-                    motionblurToken.SetPropertyValue(MotionBlurEffect.PropertyNames.Angle, Amount1);
+                    motionblurToken.SetPropertyValue(MotionBlurEffect.PropertyNames.Angle, lightDirection);
                     motionblurToken.SetPropertyValue(MotionBlurEffect.PropertyNames.Centered, false);
                     // The streak length is ten times the offset. For example, an offset of 2 gives
                     // a 20-pixel smear, and an offset of 0 gives no smear.
-                    motionblurToken.SetPropertyValue(MotionBlurEffect.PropertyNames.Distance, (int)(Amount2 * 10));
+                    motionblurToken.SetPropertyValue(MotionBlurEffect.PropertyNames.Distance, shadowOffset * 10);
                     motionblurEffect.SetRenderInfo(motionblurToken, new RenderArgs(wrk), new RenderArgs(aux));
                     if (IsCancelRequested) return;
                     motionblurEffect.Render(new Rectangle[] { wrk.Bounds }, 0, 1);
@@ -531,7 +530,7 @@ namespace ObjectTools
             gaussianblurEffect.EnvironmentParameters = this.EnvironmentParameters;
             gaussianblurProps = gaussianblurEffect.CreatePropertyCollection();
             PropertyBasedEffectConfigToken gaussianblurToken = new PropertyBasedEffectConfigToken(gaussianblurProps);
-            gaussianblurToken.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, Amount6);
+            gaussianblurToken.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, focus);
             gaussianblurEffect.SetRenderInfo(gaussianblurToken, new RenderArgs(dst), new RenderArgs(aux));
             // The flag is cleared only after a full pass. An early return on cancel above leaves
             // it set, so the next call rebuilds the silhouette.
@@ -544,11 +543,11 @@ namespace ObjectTools
             Rectangle selec = this.EnvironmentParameters.SelectionBounds;
             // The primary colour is forced to full opacity. The shadow's alpha comes only from the
             // silhouette and the intensity.
-            ColorBgra c2 = Amount11 ? this.EnvironmentParameters.PrimaryColor.NewAlpha(255) : ColorBgra.Black;
+            ColorBgra shadowColor = usePrimaryColor ? this.EnvironmentParameters.PrimaryColor.NewAlpha(255) : ColorBgra.Black;
             if (IsCancelRequested) return;
             // In the modern path the streaked silhouette in wrk is drawn directly with edge
             // smoothing, and the Gaussian blur is not used.
-            if (!Amount8 && Amount10)
+            if (!Amount8 && modern)
             {
                 for (int y = rect.Top; y < rect.Bottom; y++)
                 {
@@ -556,7 +555,7 @@ namespace ObjectTools
                     for (int x = rect.Left; x < rect.Right; x++)
                     {
                         // Interpolation algorithm begins here
-                        int process;
+                        int coverage;
                         ColorBgra p;
                         // Pixels outside the streak get alpha 0. Pixels inside start fully opaque,
                         // and edge pixels are softened by measuring the run of matching edge
@@ -706,14 +705,14 @@ namespace ObjectTools
                                     }
                                 }
                             }
-                            process = p.A;
+                            coverage = p.A;
                         }
                         else 
-                            process = 0;
+                            coverage = 0;
                         // Modern shadows are scaled to one third of the intensity. For example, at
                         // intensity 0.75 a fully covered pixel gets alpha 255 × 0.25 ≈ 63.
-                        p = c2.NewAlpha((byte)(process * (Amount3 / 3.0)));
-                        if (!Amount4)
+                        p = shadowColor.NewAlpha((byte)(coverage * (intensity / 3.0)));
+                        if (!keepOnlyShadow)
                         {
                             // With normal blending the source pixel is drawn over the shadow, so
                             // the object stays in front of its own shadow.
@@ -729,7 +728,7 @@ namespace ObjectTools
                 // they read its alpha back from dst.
                 gaussianblurEffect.Render(new Rectangle[] { rect }, 0, 1);
 
-                if (Amount4)
+                if (keepOnlyShadow)
                 {
                     for (int y = rect.Top; y < rect.Bottom; y++)
                     {
@@ -738,7 +737,7 @@ namespace ObjectTools
                         for (int x = rect.Left; x < rect.Right; x++)
                         {
                             ColorBgra p = *dstPtr;
-                            *dstPtr = c2.NewAlpha((byte)(p.A * Amount3));
+                            *dstPtr = shadowColor.NewAlpha((byte)(p.A * intensity));
                             ++dstPtr;
                         }
                     }
@@ -753,7 +752,7 @@ namespace ObjectTools
                         for (int x = rect.Left; x < rect.Right; x++)
                         {
                             ColorBgra dstC = *dstPtr;
-                            *dstPtr = normalOp.Apply(c2.NewAlpha((byte)(dstC.A * Amount3)), *srcPtr);
+                            *dstPtr = normalOp.Apply(shadowColor.NewAlpha((byte)(dstC.A * intensity)), *srcPtr);
                             ++srcPtr; ++dstPtr;
                         }
                     }

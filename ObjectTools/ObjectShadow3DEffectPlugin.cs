@@ -43,17 +43,17 @@ namespace ObjectTools
         }
 
         #region Effect Private Data
-        private double Amount3 = 0.75;
-        private bool Amount4 = false;
-        private double Amount5 = 1d;
-        private int Amount6 = 2;
+        private double intensity = 0.75;
+        private bool keepOnlyShadow = false;
+        private double backgroundDistance = 1d;
+        private int focus = 2;
         /// <summary>
         /// These defaults are replaced in OnSetRenderInfo before any render, and the first
         /// differing value marks the projection for rebuilding.
         /// </summary>
-        private Tuple<double, double, double> Amount7 = Tuple.Create<double, double, double>(-16d, -90d, 65d);
-        private Pair<double, double> Amount9 = Pair.Create<double, double>(0.09, 0.2);
-        private bool Amount11 = false;
+        private Tuple<double, double, double> rollRotate = Tuple.Create<double, double, double>(-16d, -90d, 65d);
+        private Pair<double, double> pan = Pair.Create<double, double>(0.09, 0.2);
+        private bool usePrimaryColor = false;
         private Surface wrk = null;
         private Surface aux = null;
         private GaussianBlurEffect gaussianblurEffect = new PaintDotNet.Effects.GaussianBlurEffect();
@@ -183,26 +183,26 @@ namespace ObjectTools
             // A change in angle, offset or distance invalidates the projected shadow in aux and
             // forces it to be recomputed in PreRender. The other settings are applied on every
             // pass without rebuilding it.
-            if (Amount7 != token.GetProperty<DoubleVector3Property>(PropertyNames.RollRotate).Value)
+            if (rollRotate != token.GetProperty<DoubleVector3Property>(PropertyNames.RollRotate).Value)
             {
-                Amount7 = token.GetProperty<DoubleVector3Property>(PropertyNames.RollRotate).Value;
+                rollRotate = token.GetProperty<DoubleVector3Property>(PropertyNames.RollRotate).Value;
                 ReCalcWRKsurface = true;
             }
-            if (Amount9 != token.GetProperty<DoubleVectorProperty>(PropertyNames.Pan).Value)
+            if (pan != token.GetProperty<DoubleVectorProperty>(PropertyNames.Pan).Value)
             {
-                Amount9 = token.GetProperty<DoubleVectorProperty>(PropertyNames.Pan).Value;
+                pan = token.GetProperty<DoubleVectorProperty>(PropertyNames.Pan).Value;
                 ReCalcWRKsurface = true;
             }
-            if (Amount5 != token.GetProperty<DoubleProperty>(PropertyNames.Zoom).Value)
+            if (backgroundDistance != token.GetProperty<DoubleProperty>(PropertyNames.Zoom).Value)
             {
-                Amount5 = token.GetProperty<DoubleProperty>(PropertyNames.Zoom).Value;
+                backgroundDistance = token.GetProperty<DoubleProperty>(PropertyNames.Zoom).Value;
                 ReCalcWRKsurface = true;
             }
-            Amount6 = token.GetProperty<Int32Property>(PropertyNames.Focus).Value;
+            focus = token.GetProperty<Int32Property>(PropertyNames.Focus).Value;
 
-            Amount3 = token.GetProperty<DoubleProperty>(PropertyNames.Intensity).Value;
-            Amount11 = token.GetProperty<BooleanProperty>(PropertyNames.PrimaryColor).Value;
-            Amount4 = token.GetProperty<BooleanProperty>(PropertyNames.KeepOnlyShadow).Value;
+            intensity = token.GetProperty<DoubleProperty>(PropertyNames.Intensity).Value;
+            usePrimaryColor = token.GetProperty<BooleanProperty>(PropertyNames.PrimaryColor).Value;
+            keepOnlyShadow = token.GetProperty<BooleanProperty>(PropertyNames.KeepOnlyShadow).Value;
 
             // This runs before base.OnSetRenderInfo so that the work surfaces and blur are ready
             // before any OnRender call reaches Render.
@@ -287,13 +287,12 @@ namespace ObjectTools
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
             //... read file
-            System.Reflection.Assembly _assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var resourceName = helpContent;
+            System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
             string runHelpTxt = "";
 
             // The resource text is base64 of the length-prefixed gzip that DecompressString
             // expects, not raw RTF.
-            using (Stream stream = _assembly.GetManifestResourceStream(resourceName))
+            using (Stream stream = assembly.GetManifestResourceStream(helpContent))
             using (StreamReader reader = new StreamReader(stream))
             {
                 runHelpTxt = reader.ReadToEnd();
@@ -305,7 +304,7 @@ namespace ObjectTools
                 runHelp.AutoScaleMode = AutoScaleMode.Dpi;
                 runHelp.Text = ObjectShadow3DEffectPlugin.StaticName + " - " + LoadLocalizedString("user32.dll", 808, "Help");
                 runHelp.AutoSize = false;
-                runHelp.ClientSize = new System.Drawing.Size((int)(564), (int)(392));
+                runHelp.ClientSize = new System.Drawing.Size(564, 392);
                 runHelp.MinimumSize = new System.Drawing.Size(330, 255 + 27);
                 runHelp.FormBorderStyle = FormBorderStyle.Sizable;
                 runHelp.ShowInTaskbar = false;
@@ -465,12 +464,12 @@ namespace ObjectTools
                 rotatezoomEffect.EnvironmentParameters = EnvironmentParameters;
                 rotatezoomProps = rotatezoomEffect.CreatePropertyCollection();
                 token = new PropertyBasedEffectConfigToken(rotatezoomProps);
-                token.SetPropertyValue(RotateZoomEffect.PropertyNames.Angle, Amount7);
-                token.SetPropertyValue(RotateZoomEffect.PropertyNames.Offset, Amount9);
+                token.SetPropertyValue(RotateZoomEffect.PropertyNames.Angle, rollRotate);
+                token.SetPropertyValue(RotateZoomEffect.PropertyNames.Offset, pan);
                 // A larger background distance gives a smaller shadow, because the zoom is its
                 // inverse. For example, distance 2 gives zoom 0.5, and the allowed 0.6..16 range
                 // gives zooms from about 1.667 down to 0.0625.
-                token.SetPropertyValue(RotateZoomEffect.PropertyNames.Zoom, 1.0 / Amount5);
+                token.SetPropertyValue(RotateZoomEffect.PropertyNames.Zoom, 1.0 / backgroundDistance);
                 token.SetPropertyValue(RotateZoomEffect.PropertyNames.AntiAliasing, false);
                 token.SetPropertyValue(RotateZoomEffect.PropertyNames.FillEdges, false);
 
@@ -489,7 +488,7 @@ namespace ObjectTools
             gaussianblurEffect.EnvironmentParameters = EnvironmentParameters;
             gaussianblurProps = gaussianblurEffect.CreatePropertyCollection();
             token = new PropertyBasedEffectConfigToken(gaussianblurProps);
-            token.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, Amount6);
+            token.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, focus);
             gaussianblurEffect.SetRenderInfo(token, new RenderArgs(dst), new RenderArgs(aux));
             // The flag is cleared only after both the projection and the blur setup have
             // succeeded.
@@ -500,7 +499,7 @@ namespace ObjectTools
         {
             // The primary colour is forced to full alpha, so that the shadow's transparency comes
             // only from the blurred alpha and intensity.
-            ColorBgra shadowColor = Amount11 ? EnvironmentParameters.PrimaryColor.NewAlpha(255) : ColorBgra.Black;
+            ColorBgra shadowColor = usePrimaryColor ? EnvironmentParameters.PrimaryColor.NewAlpha(255) : ColorBgra.Black;
 
             if (IsCancelRequested)
                 return;
@@ -509,7 +508,7 @@ namespace ObjectTools
             // loops then recolour that shadow in place, so this call has to come first.
             gaussianblurEffect.Render(new Rectangle[] { rect }, 0, 1);
 
-            if (Amount4)
+            if (keepOnlyShadow)
             {
                 for (int y = rect.Top; y < rect.Bottom; y++)
                 {
@@ -519,7 +518,7 @@ namespace ObjectTools
                     for (int x = rect.Left; x < rect.Right; x++)
                     {
                         ColorBgra pixel = *dstPointer;
-                        *dstPointer = shadowColor.NewAlpha((byte)(pixel.A * Amount3));
+                        *dstPointer = shadowColor.NewAlpha((byte)(pixel.A * intensity));
                         ++dstPointer;
                     }
                 }
@@ -536,7 +535,7 @@ namespace ObjectTools
                     for (int x = rect.Left; x < rect.Right; x++)
                     {
                         ColorBgra pixel = *dstPointer;
-                        *dstPointer = normalOp.Apply(shadowColor.NewAlpha((byte)(pixel.A * Amount3)), *srcPointer);
+                        *dstPointer = normalOp.Apply(shadowColor.NewAlpha((byte)(pixel.A * intensity)), *srcPointer);
                         ++srcPointer;
                         ++dstPointer;
                     }

@@ -198,8 +198,8 @@ namespace CalendarEffect
             DateTime memorialDay = FindMemorialDay(DateTime.Now.Year);
             DateTime laborDay = FindLaborDay(DateTime.Now.Year);
             DateTime thanksgiving = FindThanksgiving(DateTime.Now.Year);
-            DateTime blackFriday = thanksgiving.AddDays(4);
-            DateTime cyberMonday = thanksgiving.AddDays(5);
+            DateTime cyberMonday = thanksgiving.AddDays(4);
+            DateTime givingTuesday = thanksgiving.AddDays(5);
 
             List<Property> props =
         new List<Property>()
@@ -238,8 +238,8 @@ namespace CalendarEffect
             new DateOnly(DateTime.Now.Year, 11, 11).ToString("yyyy-MM-dd"), ", 🎖Veteran's Day\r\n",
             new DateOnly(thanksgiving.Year, thanksgiving.Month, thanksgiving.Day).ToString("yyyy-MM-dd"), ", 🍗Thanksgiving\r\n",
             new DateOnly(thanksgiving.Year, thanksgiving.Month, thanksgiving.Day + 1).ToString("yyyy-MM-dd"), ", 🏷Black Friday\r\n",
-            new DateOnly(blackFriday.Year, blackFriday.Month, blackFriday.Day).ToString("yyyy-MM-dd"), ", 💻Cyber Monday\r\n",
-            new DateOnly(cyberMonday.Year, cyberMonday.Month, cyberMonday.Day).ToString("yyyy-MM-dd"), ", 🤲Giving Tuesday\r\n",
+            new DateOnly(cyberMonday.Year, cyberMonday.Month, cyberMonday.Day).ToString("yyyy-MM-dd"), ", 💻Cyber Monday\r\n",
+            new DateOnly(givingTuesday.Year, givingTuesday.Month, givingTuesday.Day).ToString("yyyy-MM-dd"), ", 🤲Giving Tuesday\r\n",
             new DateOnly(DateTime.Now.Year, 12, 21).ToString("yyyy-MM-dd"), ", ❄\uFE0FWinter Begins\r\n",
             new DateOnly(DateTime.Now.Year, 12, 24).ToString("yyyy-MM-dd"), ", 🎁Christmas Eve\r\n",
             new DateOnly(DateTime.Now.Year, 12, 25).ToString("yyyy-MM-dd"), ", 🎄Christmas\r\n",
@@ -457,17 +457,17 @@ namespace CalendarEffect
             string monthYear = thisDay.ToString("MMMM yyyy");
 
             // Calendar day dates to print
-            DateOnly iDay = thisDay.AddDays(-(int)thisDay.DayOfWeek);
+            DateOnly firstDay = thisDay.AddDays(-(int)thisDay.DayOfWeek);
             if (MondayStartsWeek)
             {
                 {
                     // For a Monday start the grid shifts one day later. If that step moves past
                     // the 1st (the 1st was a Sunday, so day 2 results), the grid moves back a
                     // whole week so the 1st stays in the first row.
-                    iDay = iDay.AddDays(1);
-                    if (iDay.Day == 2)
+                    firstDay = firstDay.AddDays(1);
+                    if (firstDay.Day == 2)
                     {
-                        iDay = iDay.AddDays(-7);
+                        firstDay = firstDay.AddDays(-7);
                     }
                 }
             }
@@ -512,7 +512,7 @@ namespace CalendarEffect
             // font defines is kept as it is.
             using ITextFormat textFormat = factory!.CreateTextFormat(
                 fontProperty.FontFamilyName, null,
-                (int)fontProperty.Weight == (int)FontWeight.Regular ? FontWeight.Bold : fontProperty.Weight,
+                fontProperty.Weight == FontWeight.Regular ? FontWeight.Bold : fontProperty.Weight,
                 fontProperty.Style, fontProperty.Stretch, pixels, null);
             // The very large layout box keeps the text from wrapping, so Width and Height are the
             // natural single-line size.
@@ -559,14 +559,14 @@ namespace CalendarEffect
 
             using ITextFormat scTextFormat = factory!.CreateTextFormat(
                 fontProperty.FontFamilyName, null,
-                (int)fontProperty.Weight == (int)FontWeight.Regular ? FontWeight.Bold : fontProperty.Weight,
+                fontProperty.Weight == FontWeight.Regular ? FontWeight.Bold : fontProperty.Weight,
                 fontProperty.Style, fontProperty.Stretch, pixels, null);
 
             for (int ii = 0; ii < 7; ii++)
             {
                 // Labels are taken from the first grid row, so they follow the Sunday or Monday
                 // start automatically.
-                DateOnly labelDay = iDay.AddDays(ii);
+                DateOnly labelDay = firstDay.AddDays(ii);
                 string dayName = labelDay.ToString(labelFormat);
 
                 textMeasurement = factory.CreateTextLayout(dayName, scTextFormat, 65535f, 65535f).Measure();
@@ -686,13 +686,13 @@ namespace CalendarEffect
             // Draw the dates
             for (int ii = 0; ii < 42; ii++)
             {
-                DateOnly iigDay = iDay.AddDays(ii);
+                DateOnly cellDay = firstDay.AddDays(ii);
 
                 // Text Color
                 ISolidColorBrush fontColor = bbBlack;
 
                 // Month is zero-based, hence the +1 when comparing with the calendar month.
-                if (iigDay.Month != Month + 1)
+                if (cellDay.Month != Month + 1)
                 {
                     if (!ShowSurroundingDays)
                     {
@@ -700,7 +700,7 @@ namespace CalendarEffect
                     }
                     // Draw day, in faded colors if not a part of current month
                     fontColor = bbBlackFaded;
-                    if (ShowRedWeekends && (iigDay.DayOfWeek == DayOfWeek.Saturday || iigDay.DayOfWeek == DayOfWeek.Sunday))
+                    if (ShowRedWeekends && (cellDay.DayOfWeek == DayOfWeek.Saturday || cellDay.DayOfWeek == DayOfWeek.Sunday))
                     {
                         fontColor = bbRedFaded;
                     }
@@ -710,7 +710,7 @@ namespace CalendarEffect
                     // Normal colors for current month
                     if (ShowRedWeekends)
                     {
-                        if (iigDay.DayOfWeek == DayOfWeek.Saturday || iigDay.DayOfWeek == DayOfWeek.Sunday)
+                        if (cellDay.DayOfWeek == DayOfWeek.Saturday || cellDay.DayOfWeek == DayOfWeek.Sunday)
                         {
                             fontColor = bbRed;
                         }
@@ -723,11 +723,11 @@ namespace CalendarEffect
 
                 // Default layout
 
-                textMeasurement = factory.CreateTextLayout(iigDay.Day.ToString(), scTextFormat, 65535f, 65535f).Measure();
+                textMeasurement = factory.CreateTextLayout(cellDay.Day.ToString(), scTextFormat, 65535f, 65535f).Measure();
 
                 if (AlignLeft)
                 {
-                    deviceContext.DrawText(iigDay.Day.ToString(), scTextFormat, RectFloat.Offset(renderRect,
+                    deviceContext.DrawText(cellDay.Day.ToString(), scTextFormat, RectFloat.Offset(renderRect,
                       DayX[ii % 7] + (LineWidth / 2) + 2, DayY[ii / 7] + (LineWidth / 2) + 2),
                       fontColor, DrawTextOptions.EnableColorFont);
                 }
@@ -735,7 +735,7 @@ namespace CalendarEffect
                 {
                     // Right alignment places the number's right edge 2 pixels plus half a line
                     // width inside the cell's right divider.
-                    deviceContext.DrawText(iigDay.Day.ToString(), scTextFormat, RectFloat.Offset(renderRect,
+                    deviceContext.DrawText(cellDay.Day.ToString(), scTextFormat, RectFloat.Offset(renderRect,
                       DayX[ii % 7] + dateWidth - (LineWidth / 2) - 2 - textMeasurement.Width, DayY[ii / 7] + (LineWidth / 2) + 2),
                       fontColor, DrawTextOptions.EnableColorFont);
                 }
@@ -749,7 +749,7 @@ namespace CalendarEffect
                 {
                     if (DateOnly.TryParse(specialDatesMatrix[jj][0], out DateOnly rowDate))
                     {
-                        if (rowDate == iigDay && specialDatesMatrix[jj].Length > 1)
+                        if (rowDate == cellDay && specialDatesMatrix[jj].Length > 1)
                         {
                             dateSpecial = dateSpecial + "\r\n" + specialDatesMatrix[jj][1].Trim();
                         }
@@ -768,7 +768,7 @@ namespace CalendarEffect
 
                     // The special font size is used directly as a pixel size, unlike the main
                     // size, which is converted from points.
-                    float spPixels = (float)SpecialFontSize;
+                    float spPixels = SpecialFontSize;
 
                     using ITextFormat specialTextFormat = factory.CreateTextFormat(
                         specialFontProperty.FontFamilyName, null,

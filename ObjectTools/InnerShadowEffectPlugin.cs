@@ -445,29 +445,29 @@ namespace ObjectTools
                 {
                     ColorBgra pixel = *srcPtr;
                     byte alpha = pixel.A;
-                    ColorBgra background = *dstPtr;
+                    ColorBgra shadow = *dstPtr;
                     // Shadow alpha is mask alpha scaled by strength, truncated toward zero.
                     // Example: mask alpha 200 at strength 0.8 gives 160; strength 0 gives 0
                     // everywhere.
-                    byte shadowAlpha = (byte)(background.A * shadowStrength);
-                    background = shadowColor; // Shadow color
-                    background.A = shadowAlpha;
+                    byte shadowAlpha = (byte)(shadow.A * shadowStrength);
+                    shadow = shadowColor; // Shadow color
+                    shadow.A = shadowAlpha;
 
                     // Keeping the original composites the shadow over the source pixel and
                     // restores the source alpha, so the shadow never spills into transparent areas
                     // and the object's edge stays as it was.
                     if (keepOriginal)
                     {
-                        pixel = normalOp.Apply(pixel, background);
+                        pixel = normalOp.Apply(pixel, shadow);
                         pixel.A = alpha;
                     }
                     else
                     {
-                        pixel = background;
+                        pixel = shadow;
                         // Without the original, the pixel is pure shadow colour, clipped to the
                         // object's shape by taking the smaller alpha. Example: source alpha 90 and
                         // shadow alpha 160 give 90.
-                        pixel.A = Math.Min(alpha, background.A);
+                        pixel.A = Math.Min(alpha, shadow.A);
                     }
 
                     *dstPtr = pixel;

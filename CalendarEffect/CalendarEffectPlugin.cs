@@ -481,11 +481,6 @@ namespace CalendarEffect
             });
 
             using ISolidColorBrush bbRed = deviceContext.CreateSolidColorBrush(Colors.Red);
-            deviceContext.Factory.CreateStrokeStyle(StrokeStyleProperties.Default with
-            {
-                StartCap = CapStyle.Flat,
-                EndCap = CapStyle.Flat
-            }).Dispose();
 
             // Alpha 64 of 255 gives the faded color used for days outside the selected month.
             ColorBgra32 colBlack = Colors.Black with { A = 64 };
